@@ -3,8 +3,8 @@
  * message. It then treats the content of the first body as a keyed object and extracts the fields
  * selected by binType. Within a record, fields are joined with commas, and records or single
  * values are separated by "///". Type 12 also puts the inn's last refresh time and a "$" in front.
- * FileToStream closes the file before parsing begins, and any exception ends parsing, returning
- * whatever text was built so far.
+ * FileToStream closes the file before parsing begins, and any exception ends parsing and is passed
+ * on to the caller.
  */
 using System;
 using FluorineFx.IO;
@@ -30,11 +30,11 @@ namespace testAMF
         [System.Runtime.InteropServices.ComVisible(true)]
         public string AMFDecode(string fileName, int binType)
         {
-            // Starts empty, so a message with no bodies, an unrecognised binType such as 6, or a
-            // failure before the first append all return an empty string.
+            // Starts empty, so a message with no bodies or an unrecognised binType such as 6
+            // returns an empty string.
             string strContent = "";
-            // The outer catch covers file opening, deserialization and every branch. It swallows
-            // the exception, so the caller only sees the text appended before the failing step.
+            // The outer catch covers file opening, deserialization and every branch. It passes
+            // the exception on, so the caller is never handed partial text as a result.
             try
             {
                 AMFDeserializer deserializer = new AMFDeserializer(FileToStream(fileName));
@@ -220,8 +220,9 @@ namespace testAMF
             catch (System.Exception e1)
             {
                 Exception ex = e1;
+                throw;
             }
-            // Reached both after success and after any caught exception.
+            // Reached only after success.
             return strContent;
         }
 

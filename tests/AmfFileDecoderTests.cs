@@ -1,3 +1,4 @@
+using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
@@ -86,15 +87,20 @@ namespace testAMF.Tests
         {
             Assert.Equal("", Decode(6, Obj("itemList", new object[0])));
             Assert.Equal("", Decode(3, Message()));
-            Assert.Equal("", new AmfFileDecoder().AMFDecode(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), 3));
         }
 
         [Fact]
-        public void MissingPartsKeepTheTextBuiltSoFar()
+        public void MissingSecretKeyAndEmptyRecordsStillGiveText()
         {
             Assert.Equal("///3///A", Decode(1, Obj("mainCity", Obj("level", 3), "authSecret", "A")));
             Assert.Equal("5$", Decode(12, Obj("inn", Obj("lastRefreshTime", 5, "lodgeRecords", new object[0]))));
-            Assert.Equal("11,2///", Decode(3, Obj("itemList", new object[] { Obj("itemXmlId", 11, "num", 2), "x" })));
+        }
+
+        [Fact]
+        public void FailuresReachTheCaller()
+        {
+            Assert.Throws<FileNotFoundException>(() => new AmfFileDecoder().AMFDecode(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), 3));
+            Assert.Throws<InvalidCastException>(() => Decode(3, Obj("itemList", new object[] { Obj("itemXmlId", 11, "num", 2), "x" })));
         }
 
         private static string Decode(int binType, object content)
