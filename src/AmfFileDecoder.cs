@@ -56,9 +56,8 @@ namespace testAMF
                         {
                             secretKey = Convert.ToString(messageObj["secretKey"]);
                         }
-                        catch (System.Exception e5)
+                        catch (System.Exception)
                         {
-                            Exception ex = e5;
                         }
                         ASObject mainCityClient = messageObj["mainCity"] as ASObject;
                         string level = Convert.ToString(mainCityClient["level"]);
@@ -208,18 +207,16 @@ namespace testAMF
                                 strContent += itemId + "," + Convert.ToString(bd["itemId"]);
                                 strContent += "///";
                             }
-                            catch (System.Exception e3)
+                            catch (System.Exception)
                             {
-                                Exception ex = e3;
                             }
 
                         }
                     }
                 }
             }
-            catch (System.Exception e1)
+            catch (System.Exception)
             {
-                Exception ex = e1;
                 throw;
             }
             // Reached only after success.
