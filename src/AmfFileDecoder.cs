@@ -191,7 +191,7 @@ namespace testAMF
                     else if (binType == 11)
                     {
                         Object[] building = messageObj["building"] as Object[];
-                        string itemId = "";
+                        string outputXmlId = "";
                         foreach (ASObject bd in building)
                         {
                             // A try per building lets a building without a usable output entry be
@@ -201,10 +201,10 @@ namespace testAMF
                             try
                             {
                                 ASObject outputClient = bd["output"] as ASObject;
-                                itemId = Convert.ToString(outputClient["outputXmlId"]);
+                                outputXmlId = Convert.ToString(outputClient["outputXmlId"]);
                                 // The pair is written as outputXmlId,itemId, so the output id
                                 // comes before the building's own id.
-                                strContent += itemId + "," + Convert.ToString(bd["itemId"]);
+                                strContent += outputXmlId + "," + Convert.ToString(bd["itemId"]);
                                 strContent += "///";
                             }
                             catch (System.Exception)
