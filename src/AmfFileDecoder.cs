@@ -73,7 +73,7 @@ namespace testAMF
                     {
                         //获取出征列表
                         ASObject innClient = messageObj["inn"] as ASObject;
-                        Object[] lodgeRecFilesClient = innClient["lodgeRecords"] as Object[];
+                        Object[] lodgeRecordsClient = innClient["lodgeRecords"] as Object[];
                         // Assigning rather than appending makes the refresh time and "$" the
                         // prefix, and the records follow it. For example, one record gives
                         // "T$101,7,500,20,30///".
@@ -90,13 +90,13 @@ namespace testAMF
                         // Each record becomes officerXmlId,lodgeRecordId,hp,defence,attack
                         // followed by "///". An empty lodgeRecords array leaves only the prefix
                         // for type 12 and an empty string for type 2.
-                        foreach (ASObject fileClient in lodgeRecFilesClient)
+                        foreach (ASObject lodgeRecordClient in lodgeRecordsClient)
                         {
-                            officerXmlId = Convert.ToString(fileClient["officerXmlId"]);
-                            lodgeRecordId = Convert.ToString(fileClient["lodgeRecordId"]);
-                            hp = Convert.ToString(fileClient["hp"]);
-                            defence = Convert.ToString(fileClient["defence"]);
-                            attack = Convert.ToString(fileClient["attack"]);
+                            officerXmlId = Convert.ToString(lodgeRecordClient["officerXmlId"]);
+                            lodgeRecordId = Convert.ToString(lodgeRecordClient["lodgeRecordId"]);
+                            hp = Convert.ToString(lodgeRecordClient["hp"]);
+                            defence = Convert.ToString(lodgeRecordClient["defence"]);
+                            attack = Convert.ToString(lodgeRecordClient["attack"]);
                             strContent += officerXmlId + ",";
                             strContent += lodgeRecordId + ",";
                             strContent += hp + ",";
